@@ -1,0 +1,28 @@
+namespace EvmeRen.Models
+{
+    using EvmeRen.Utils;
+    /// <summary>
+    /// Wraps a found device so the UI is notified when the device is replaced.
+    /// </summary>
+    public class DeviceAccess : NotificationBase
+    {
+        private Device _fieldDevice = null;
+        public Device Device
+        {
+            get
+            {
+                return this._fieldDevice;
+            }
+            set
+            {
+                // Raises a change only when another instance is assigned, which avoids redundant
+                // UI updates.
+                if (this._fieldDevice != value)
+                {
+                    this._fieldDevice = value;
+                    this.RaisePropertyChanged("Device");
+                }
+            }
+        }
+    }
+}
