@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using EvmeRen.Constants;
-using EvmeRen.Exceptions;
 using EvmeRen.Models;
 using EvmeRen.Utils;
 using EvmeRen.Views.Windows;

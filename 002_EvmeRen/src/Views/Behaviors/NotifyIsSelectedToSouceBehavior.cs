@@ -9,7 +9,7 @@ namespace EvmeRen.Views.Behaviors
     class NotifyIsSelectedToSouceBehavior : Behavior<Selector>
     {
         public static DependencyProperty SelectedItemsCountProperty =
-            DependencyProperty.Register("SelectedItemsCount", typeof(int), typeof(NotifyIsSelectedToSouceBehavior), new PropertyMetadata(null));
+            DependencyProperty.Register("SelectedItemsCount", typeof(int), typeof(NotifyIsSelectedToSouceBehavior), new PropertyMetadata(0));
 
         public int SelectedItemsCount
         {

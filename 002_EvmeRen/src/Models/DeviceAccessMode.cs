@@ -1,0 +1,9 @@
+namespace EvmeRen.Models
+{
+    public enum DeviceAccessMode
+    {
+        None,
+        IpManual,
+        Usb,
+    }
+}

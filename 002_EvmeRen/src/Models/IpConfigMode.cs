@@ -1,0 +1,8 @@
+namespace EvmeRen.Models
+{
+    public enum IpConfigMode
+    {
+        Dhcp,
+        Static,
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvmeRen.Utils
+{
+    public interface ISelectable
+    {
+        bool IsSelected { get; set; }
+    }
+}

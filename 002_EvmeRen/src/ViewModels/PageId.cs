@@ -1,0 +1,8 @@
+namespace EvmeRen.ViewModels
+{
+    public enum PageId
+    {
+        Login,
+        Setting,
+    }
+}
