@@ -38,7 +38,7 @@ namespace EvmeRen.Models
 
         public HttpRequests.UrlBuilder CreateApiUrlBuilder()
         {
-            return new ApiUrlBuilder(AccessToken, "app.evvonia.link");
+            return new ApiUrlBuilder(AccessToken, core.ApiHost);
         }
 
         private class ApiUrlBuilder : HttpRequests.UrlBuilder

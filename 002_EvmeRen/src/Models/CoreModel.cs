@@ -27,7 +27,7 @@ namespace EvmeRen.Models
 
         public HttpClient HttpClient => this.httpClient.Value;
 
-        public string ApiHost => "app.cloud-service.example";
+        public string ApiHost => Properties.Settings.Default.ApiHost;
 
         private readonly DeviceSearch deviceSearch = new DeviceSearch();
 

@@ -17,7 +17,7 @@ namespace EvmeRen.Utils
 
         public static async Task<T> Timeout<T>(this Task<T> task, TimeSpan timeout)
         {
-            await task.Timeout(timeout);
+            await ((Task)task).Timeout(timeout);
             return await task;
         }
 

@@ -171,6 +171,20 @@ namespace EvmeRen.Utils
 
 		}
 
+		public static async Task<HttpResponseMessage> PutAsync(Uri uri, HttpContent content, string user, string password)
+		{
+			var message = new HttpRequestMessage
+			{
+				Method = HttpMethod.Put,
+				RequestUri = uri,
+			};
+			message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+				Convert.ToBase64String(Encoding.ASCII.GetBytes($"{user}:{password}")));
+
+			message.Content = content;
+			return await UniHttpClient.SendAsync(message);
+		}
+
 		public static async Task<HttpResponseMessage> PostAsync2(Uri uri, string contentType, Dictionary<string, string> headers, byte[] data, 
 			string user, string password)
 		{
