@@ -156,11 +156,21 @@ namespace EvmeRen.Utils
 
 		}
 
-		public static async Task<HttpResponseMessage> PostAsync(Uri uri, HttpContent content, string user, string password)
+		public static Task<HttpResponseMessage> PostAsync(Uri uri, HttpContent content, string user, string password)
+		{
+			return SendAsync(HttpMethod.Post, uri, content, user, password);
+		}
+
+		public static Task<HttpResponseMessage> PutAsync(Uri uri, HttpContent content, string user, string password)
+		{
+			return SendAsync(HttpMethod.Put, uri, content, user, password);
+		}
+
+		private static async Task<HttpResponseMessage> SendAsync(HttpMethod method, Uri uri, HttpContent content, string user, string password)
 		{
 			var message = new HttpRequestMessage
 			{
-				Method = HttpMethod.Post,
+				Method = method,
 				RequestUri = uri,			
 			};
 			message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
@@ -169,20 +179,6 @@ namespace EvmeRen.Utils
 			message.Content = content;
 			return await UniHttpClient.SendAsync(message);
 
-		}
-
-		public static async Task<HttpResponseMessage> PutAsync(Uri uri, HttpContent content, string user, string password)
-		{
-			var message = new HttpRequestMessage
-			{
-				Method = HttpMethod.Put,
-				RequestUri = uri,
-			};
-			message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
-				Convert.ToBase64String(Encoding.ASCII.GetBytes($"{user}:{password}")));
-
-			message.Content = content;
-			return await UniHttpClient.SendAsync(message);
 		}
 
 		public static async Task<HttpResponseMessage> PostAsync2(Uri uri, string contentType, Dictionary<string, string> headers, byte[] data, 
