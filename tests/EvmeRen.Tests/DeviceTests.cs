@@ -63,6 +63,24 @@ namespace EvmeRen.Tests
         }
 
         [Fact]
+        public async Task SavingDhcpReloadsAtTheSameAddress()
+        {
+            var core = await StubFixture.LoginAsync();
+            var device = core.CreateDeviceFromIpAddress("127.0.0.2");
+            await device.RequestSettingsContentWithAuthAsync();
+            device.SecondaryDns.Value = "127.0.0.54";
+            var context = new Device.SendIpConfigContext();
+
+            await device.SendAndReloadIpConfigWithAuthAsync(context);
+
+            Assert.True(context.ReloadResult);
+            Assert.False(context.IsDeviceChanged);
+            Assert.Null(context.NextDevice);
+            Assert.False(device.IsIpConfigDirty.Value);
+            Assert.Equal("127.0.0.54", StubDevice("SN001").SecondaryDns);
+        }
+
+        [Fact]
         public async Task AValueWithErrorsIsRefusedBeforeSending()
         {
             var core = await StubFixture.LoginAsync();
