@@ -27,11 +27,6 @@ namespace EvmeRen.Utils
 
         public async void Execute(object parameter)
         {
-            await ExecuteAsync(parameter);
-        }
-
-        public async Task ExecuteAsync(object parameter)
-        {
             if (isExecuting)
             {
                 return;
