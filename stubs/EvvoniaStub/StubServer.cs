@@ -173,7 +173,6 @@ namespace EvvoniaStub
         readonly List<Account> accounts = new List<Account>();
         readonly List<GatewayDevice> devices = new List<GatewayDevice>();
         readonly Dictionary<string, Account> accessTokens = new Dictionary<string, Account>();
-        readonly Dictionary<string, Account> refreshTokens = new Dictionary<string, Account>();
         HttpServer cloud;
         UdpClient search;
 
@@ -273,7 +272,6 @@ namespace EvvoniaStub
             if (password != a.Password) { a.Failures++; return HttpResponse.Error(400, "invalid username or password"); }
             string access = RandomString(24), refresh = RandomString(24);
             accessTokens[access] = a;
-            refreshTokens[refresh] = a;
             return HttpResponse.Json(200, Js.Obj("access_token", access, "refresh_token", refresh));
         }
 
