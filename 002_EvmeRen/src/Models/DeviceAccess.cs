@@ -4,7 +4,7 @@ namespace EvmeRen.Models
     /// <summary>
     /// Wraps a found device so the UI is notified when the device is replaced.
     /// </summary>
-    public class DeviceAccess : NotificationBase
+    public class DeviceAccess : NotificationBase, ISelectable
     {
         private Device _fieldDevice = null;
         public Device Device
@@ -21,6 +21,23 @@ namespace EvmeRen.Models
                 {
                     this._fieldDevice = value;
                     this.RaisePropertyChanged("Device");
+                }
+            }
+        }
+
+        private bool _fieldIsSelected = false;
+        public bool IsSelected
+        {
+            get
+            {
+                return this._fieldIsSelected;
+            }
+            set
+            {
+                if (this._fieldIsSelected != value)
+                {
+                    this._fieldIsSelected = value;
+                    this.RaisePropertyChanged("IsSelected");
                 }
             }
         }
