@@ -20,6 +20,7 @@ namespace EvmeRen.Models
     {
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
         private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan LogRequestTimeout = TimeSpan.FromMinutes(5);
         private static readonly TimeSpan TrackInterval = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan TrackTimeout = TimeSpan.FromSeconds(60);
 
@@ -183,13 +184,14 @@ namespace EvmeRen.Models
         }
 
         /// <summary>
-        /// No connection becomes Disconnected, and no answer within 10 seconds Timeout.
+        /// No connection becomes Disconnected, and no answer within the timeout (10 seconds unless
+        /// another is given) Timeout.
         /// </summary>
-        private static async Task<HttpResponseMessage> SendAsync(Func<Task<HttpResponseMessage>> send)
+        private static async Task<HttpResponseMessage> SendAsync(Func<Task<HttpResponseMessage>> send, TimeSpan? timeout = null)
         {
             try
             {
-                return await send().Timeout(RequestTimeout);
+                return await send().Timeout(timeout ?? RequestTimeout);
             }
             catch (TimeoutException e)
             {
@@ -312,11 +314,12 @@ namespace EvmeRen.Models
         /// it; onSuccess reads a 2xx answer.
         /// </summary>
         private async Task<DeviceRequestResult> RequestWithAuthAsync(
-            Func<DeviceCredentialResponse, Task<HttpResponseMessage>> send, Func<HttpResponseMessage, Task> onSuccess)
+            Func<DeviceCredentialResponse, Task<HttpResponseMessage>> send, Func<HttpResponseMessage, Task> onSuccess,
+            TimeSpan? timeout = null)
         {
             await this.LearnSerialAsync();
             var credential = await this.RequestCredentialAsync();
-            using (var response = await SendAsync(() => send(credential)))
+            using (var response = await SendAsync(() => send(credential), timeout))
             {
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -444,7 +447,8 @@ namespace EvmeRen.Models
                     }
                     context.FileName = response.Content.Headers.ContentDisposition?.FileName?.Trim('"');
                     context.Result = true;
-                });
+                },
+                LogRequestTimeout);
         }
 
         public Task<DeviceRequestResult> RequestRebootWithAuthAsync()

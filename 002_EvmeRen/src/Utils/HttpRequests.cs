@@ -13,7 +13,7 @@ namespace EvmeRen.Utils
 {
 	public class HttpRequests
 	{
-		private static HttpClient UniHttpClient = new HttpClient();
+		private static HttpClient UniHttpClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 		protected static Logger LOGGER = LogManager.GetCurrentClassLogger();
 
 		public abstract class UrlBuilder
