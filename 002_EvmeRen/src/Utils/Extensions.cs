@@ -13,6 +13,7 @@ namespace EvmeRen.Utils
             {
                 throw new TimeoutException();
             }
+            await task;
         }
 
         public static async Task<T> Timeout<T>(this Task<T> task, TimeSpan timeout)

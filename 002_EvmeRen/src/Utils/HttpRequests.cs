@@ -82,7 +82,7 @@ namespace EvmeRen.Utils
 				} 
 				else if (singleQuery.Length != 0)
 				{
-					builder.Query += $"{ connector }{ singleQuery }";
+					builder.Query = $"{ query }{ connector }{ singleQuery }";
 				}
 				return builder.ToString();
 			}
@@ -143,15 +143,18 @@ namespace EvmeRen.Utils
 			{
 				if (ex.Status == WebExceptionStatus.ProtocolError)
 				{
-					return new HttpResponseMessage((ex.Response as HttpWebResponse).StatusCode);
+					using (var response = ex.Response as HttpWebResponse)
+					{
+						return new HttpResponseMessage(response.StatusCode);
+					}
 				}
 
-				return new HttpResponseMessage();
+				throw;
 			}
 			catch (Exception ex)
 			{
 				LOGGER.Error(ex, "GetAsync2 : catch exception ");
-				return new HttpResponseMessage();
+				throw;
 			}
 
 		}
@@ -215,10 +218,13 @@ namespace EvmeRen.Utils
 			{
 				if (ex.Status == WebExceptionStatus.ProtocolError)
 				{
-					return new HttpResponseMessage((ex.Response as HttpWebResponse).StatusCode);
+					using (var response = ex.Response as HttpWebResponse)
+					{
+						return new HttpResponseMessage(response.StatusCode);
+					}
 				}
 
-				return new HttpResponseMessage();
+				throw;
 			}
 		}
 
