@@ -211,6 +211,10 @@ namespace EvmeRen.ViewModels
         /// </summary>
         public void SetDevices(IEnumerable<Device> devices)
         {
+            foreach (var item in Devices)
+            {
+                item.Dispose();
+            }
             Devices.Clear();
             foreach (var item in devices)
             {
@@ -220,6 +224,10 @@ namespace EvmeRen.ViewModels
 
         public void Dispose()
         {
+            foreach (var item in Devices)
+            {
+                item.Dispose();
+            }
         }
     }
 

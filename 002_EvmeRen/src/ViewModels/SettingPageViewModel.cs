@@ -160,7 +160,7 @@ namespace EvmeRen.ViewModels
             // All three checks must pass before the file is offered for saving.
             if (!result.Succeeded || !context.Result || !File.Exists(context.DownloadFilePath))
             {
-                if (!result.ErrorHandled)
+                if (result.Succeeded || !result.ErrorHandled)
                 {
                     MessageBox.Show("ログのダウンロードに失敗しました。");
                 }
@@ -193,6 +193,7 @@ namespace EvmeRen.ViewModels
             }
             catch (Exception e)
             {
+                File.Delete(context.DownloadFilePath);
                 MessageBox.Show($"ログの保存に失敗しました。 {e.Message}");
                 return;
             }
