@@ -105,13 +105,15 @@ namespace Installer
             psInfo.FileName = separator < 0 ? command : command.Substring(0, separator);
             psInfo.Arguments = separator < 0 ? "" : command.Substring(separator + 1);
 
-            var process = new Process { StartInfo = psInfo };
-            process.Start();
-            // Blocks until the command finishes, so each rule is in place before the next step
-            // runs and the exit code can be read.
-            process.WaitForExit();
+            using (var process = new Process { StartInfo = psInfo })
+            {
+                process.Start();
+                // Blocks until the command finishes, so each rule is in place before the next step
+                // runs and the exit code can be read.
+                process.WaitForExit();
 
-            return process.ExitCode;
+                return process.ExitCode;
+            }
         }
     }
 }
