@@ -160,8 +160,6 @@ namespace EvmeRen.ViewModels
                 return;
             }
 
-            var core = ((App)Application.Current).Core;
-
             try
             {
                 var res = await device.RequestSettingsContentWithAuthAsync();

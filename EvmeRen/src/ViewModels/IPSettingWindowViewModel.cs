@@ -357,7 +357,6 @@ namespace EvmeRen.ViewModels
                 return;
             }
             Status = DeviceEditStatus.CurrentConfigGetting;
-            _ = ((App)App.Current).Core;
             try
             {
                 IsTaskExecuting.Value = true;
@@ -391,14 +390,13 @@ namespace EvmeRen.ViewModels
                 }
 
                 // 現在の設定に入力値を反映する
-                var current = org;
-                current.IpAddress.Value = DeviceForEdit.IpAddress.Value;
-                current.SubnetMask.Value = DeviceForEdit.SubnetMask.Value;
-                current.DefaultRouter.Value = DeviceForEdit.DefaultRouter.Value;
-                current.PrimaryDns.Value = DeviceForEdit.PrimaryDns.Value;
-                current.SecondaryDns.Value = DeviceForEdit.SecondaryDns.Value;
+                org.IpAddress.Value = DeviceForEdit.IpAddress.Value;
+                org.SubnetMask.Value = DeviceForEdit.SubnetMask.Value;
+                org.DefaultRouter.Value = DeviceForEdit.DefaultRouter.Value;
+                org.PrimaryDns.Value = DeviceForEdit.PrimaryDns.Value;
+                org.SecondaryDns.Value = DeviceForEdit.SecondaryDns.Value;
                 // Any mode other than Static is sent as DHCP.
-                current.IpConfig = DeviceForEdit.IpConfig == IpConfigMode.Static ? IpConfigMode.Static : IpConfigMode.Dhcp;
+                org.IpConfig = DeviceForEdit.IpConfig == IpConfigMode.Static ? IpConfigMode.Static : IpConfigMode.Dhcp;
 
                 // 送信
                 Status = DeviceEditStatus.Sending;
@@ -407,7 +405,7 @@ namespace EvmeRen.ViewModels
                     {
                         ProgressCallback = _ => Status = DeviceEditStatus.Renewing
                     };
-                    var sendResult = await ConnectToDeviceAsync(() => current.SendAndReloadIpConfigWithAuthAsync(context));
+                    var sendResult = await ConnectToDeviceAsync(() => org.SendAndReloadIpConfigWithAuthAsync(context));
                     if (!sendResult.Succeeded)
                     {
                         if (!sendResult.ErrorHandled)

@@ -86,7 +86,6 @@ namespace EvmeRen.ViewModels
         {
             Device device = this.SelectedDevice?.Device;
             if (device == null) { return; }
-            var core = ((App)(Application.Current)).Core;
             // Passing true skips the specific texts for HTTP 400 and 500 device errors, so the
             // message from AccessErrorManager is shown instead.
             var result = await this.ConnectToDeviceAsync(() => device.RequestSettingsContentWithAuthAsync(), device, true);
@@ -153,7 +152,6 @@ namespace EvmeRen.ViewModels
             if (tmpFilePath == null) { MessageBox.Show("ログの保存場所を確保できませんでした。"); return; }
 
             //ログのダウンロード開始
-            var core = ((App)(Application.Current)).Core;
             Device.RequestDeviceLogContext context = new Device.RequestDeviceLogContext();
             context.DownloadFilePath = tmpFilePath;
             var result = await this.ConnectToDeviceAsync(() => device.RequestDeviceLogWithAuthAsync(context), device, false);
@@ -205,7 +203,6 @@ namespace EvmeRen.ViewModels
             Device device = this.SelectedDevice?.Device;
             if (device == null) { return; }
             if (MessageBox.Show($"Evvonia Gateway デバイスを再起動しますか？", "", MessageBoxButton.YesNo) != MessageBoxResult.Yes) { return; }
-            var core = ((App)(Application.Current)).Core;
             var result = await this.ConnectToDeviceAsync(() => device.RequestRebootWithAuthAsync(), device, false);
             if (!result.Succeeded)
             {
@@ -222,7 +219,6 @@ namespace EvmeRen.ViewModels
         {
             Device device = this.SelectedDevice?.Device;
             if (device == null) { return; }
-            var core = ((App)(Application.Current)).Core;
             var result = await this.ConnectToDeviceAsync(() => device.SendDeviceTokenWithAuthAsync(this.DeviceToken.Value), device, false);
             if (!result.Succeeded)
             {
@@ -244,7 +240,6 @@ namespace EvmeRen.ViewModels
             FrameworkElement element = obj as FrameworkElement;
             if (element == null) { return; }
 
-            var core = ((App)(Application.Current)).Core;
             try
             {
                 Device device = this.SelectedDevice?.Device;
