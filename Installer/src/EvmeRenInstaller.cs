@@ -34,8 +34,8 @@ namespace Installer
 
             // netsh exits with 0 only when a rule with this name exists, so a single check covers
             // both directions; if only one of the two rules is present, neither is re-added.
-            var existAllowInboundRule = (ExecuteCommand($"netsh advfirewall firewall show rule name=\"{FIREWALL_RULE}\"") == 0);
-            if (existAllowInboundRule)
+            var existFirewallRule = (ExecuteCommand($"netsh advfirewall firewall show rule name=\"{FIREWALL_RULE}\"") == 0);
+            if (existFirewallRule)
             {
                 return;
             }
@@ -43,9 +43,9 @@ namespace Installer
             // The installer passes targetdir, and a trailing backslash is trimmed before it is
             // joined with the program name.
             string targetDir = Context.Parameters["targetdir"].TrimEnd(new char[] { '\\' });
-            string addFirewallRuleCommandProtectsAppRoot = "";
+            string addFirewallRuleCommand = "";
 
-            addFirewallRuleCommandProtectsAppRoot = string.Join(" ", new string[] { "netsh advfirewall firewall add rule",
+            addFirewallRuleCommand = string.Join(" ", new string[] { "netsh advfirewall firewall add rule",
                                                                                      "action=allow",
                                                                                      "enable=yes",
                                                                                      "service=any",
@@ -56,9 +56,9 @@ namespace Installer
                                                                                  });
             // Both rules share one name, so one show or delete by name affects the outbound and
             // inbound rule together.
-            ExecuteCommand(addFirewallRuleCommandProtectsAppRoot);
+            ExecuteCommand(addFirewallRuleCommand);
 
-            addFirewallRuleCommandProtectsAppRoot = string.Join(" ", new string[] { "netsh advfirewall firewall add rule",
+            addFirewallRuleCommand = string.Join(" ", new string[] { "netsh advfirewall firewall add rule",
                                                                                      "action=allow",
                                                                                      "enable=yes",
                                                                                      "service=any",
@@ -67,7 +67,7 @@ namespace Installer
                                                                                      "program=\"" + Path.Combine(targetDir, PROGNAME) + "\"",
                                                                                      "name=\"" + FIREWALL_RULE + "\""
                                                                                  });
-            ExecuteCommand(addFirewallRuleCommandProtectsAppRoot);
+            ExecuteCommand(addFirewallRuleCommand);
         }
 
         /// <summary>

@@ -189,11 +189,11 @@ namespace EvmeRen.ViewModels
                 }
 
                 // access error
-                var _message = AccessErrorManager.GetMessage(e, device.AccessMode);
-                StoreErrorInfo(device, e, _message, new Device.DeviceRequestResult());
-                ErrorMessage.Value = _message;
+                var message = AccessErrorManager.GetMessage(e, device.AccessMode);
+                StoreErrorInfo(device, e, message, new Device.DeviceRequestResult());
+                ErrorMessage.Value = message;
                 ShowError();
-                MessageBox.Show(_message);
+                MessageBox.Show(message);
 
                 // These overrides must follow ShowError, which resets the additional message and
                 // logout button to hidden and shows retry. They take effect only after the modal

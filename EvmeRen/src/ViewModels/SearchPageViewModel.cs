@@ -122,10 +122,10 @@ namespace EvmeRen.ViewModels
                 {
                     // The returned entry may be one that was already in the list, and it is
                     // selected in the list either way.
-                    var timedoutgateway = AddDeviceByIpAddress(ip);
-                    if(timedoutgateway != null)
+                    var gateway = AddDeviceByIpAddress(ip);
+                    if(gateway != null)
                     {
-                        if(o is Selector selector) selector.SelectedItem = timedoutgateway;
+                        if(o is Selector selector) selector.SelectedItem = gateway;
                     }
                 }
             });
