@@ -71,7 +71,7 @@ namespace EvmeRen.Utils
             var calcArray = new byte[addressArray.Length];
             for (var i = 0; i < calcArray.Length; ++i)
             {
-                calcArray[i] = (byte)((int)addressArray[i] & (int)subnetMaskArray[i]);
+                calcArray[i] = (byte)(addressArray[i] & subnetMaskArray[i]);
             }
             return new IPAddress(calcArray);
         }
